@@ -60,6 +60,9 @@ namespace AutorunUI
             // Started after SelectLanguage and InitializeComponent so the callback finds the
             // controls and the language prefix ready.
             Thread oThread = new Thread(new ThreadStart(AutorunBLProc));
+            // A background thread, so closing the window ends the process even while the worker
+            // waits for a click.
+            oThread.IsBackground = true;
             oThread.Start();
         }
 
