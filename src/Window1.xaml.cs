@@ -169,22 +169,22 @@ namespace AutorunUI
             {
                 case WindowMessage.WINDOW_MSG_0:
                     sLangLookup2 = sLangReg + "_AUTORUN_APP_MSG0";
-                    textBlockMessage.Text = AutorunUI.Properties.Resources.ResourceManager.GetString(sLangLookup2); ;
+                    textBlockMessage.Text = AutorunUI.Properties.Resources.ResourceManager.GetString(sLangLookup2);
                     break;
 
                 case WindowMessage.WINDOW_MSG_0_USB:
                     sLangLookup2 = sLangReg + "_AUTORUN_APP_MSG0_USB";
-                    textBlockMessage.Text = AutorunUI.Properties.Resources.ResourceManager.GetString(sLangLookup2); ;
+                    textBlockMessage.Text = AutorunUI.Properties.Resources.ResourceManager.GetString(sLangLookup2);
                     break;
 
                 case WindowMessage.WINDOW_MSG_1:
                     sLangLookup2 = sLangReg + "_AUTORUN_APP_MSG1";
-                    textBlockMessage.Text = AutorunUI.Properties.Resources.ResourceManager.GetString(sLangLookup2); ;
+                    textBlockMessage.Text = AutorunUI.Properties.Resources.ResourceManager.GetString(sLangLookup2);
                     break;
 
                 case WindowMessage.WINDOW_MSG_1_USB:
                     sLangLookup2 = sLangReg + "_AUTORUN_APP_MSG1_USB";
-                    textBlockMessage.Text = AutorunUI.Properties.Resources.ResourceManager.GetString(sLangLookup2); ;
+                    textBlockMessage.Text = AutorunUI.Properties.Resources.ResourceManager.GetString(sLangLookup2);
                     break;
                 case WindowMessage.WINDOW_DISC_PROMPT:
                     sLangLookup2 = sLangReg + "_AUTORUN_DISC_PROMPT";
