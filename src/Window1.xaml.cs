@@ -161,65 +161,65 @@ namespace AutorunUI
         {
             // Keys are the language prefix plus a fixed suffix, e.g. "de_de" + "_APP_TITLE" gives
             // "de_de_APP_TITLE"; a missing key yields null and an empty text.
-            string sLangLookup2 = sLangReg + "_APP_TITLE";
-            textBlockTitle.Text = AutorunUI.Properties.Resources.ResourceManager.GetString(sLangLookup2);
+            string sLangLookup = sLangReg + "_APP_TITLE";
+            textBlockTitle.Text = AutorunUI.Properties.Resources.ResourceManager.GetString(sLangLookup);
 
             // A message value with no case leaves the previous message text on screen.
             switch ((WindowMessage)g_iMessage)
             {
                 case WindowMessage.WINDOW_MSG_0:
-                    sLangLookup2 = sLangReg + "_AUTORUN_APP_MSG0";
-                    textBlockMessage.Text = AutorunUI.Properties.Resources.ResourceManager.GetString(sLangLookup2);
+                    sLangLookup = sLangReg + "_AUTORUN_APP_MSG0";
+                    textBlockMessage.Text = AutorunUI.Properties.Resources.ResourceManager.GetString(sLangLookup);
                     break;
 
                 case WindowMessage.WINDOW_MSG_0_USB:
-                    sLangLookup2 = sLangReg + "_AUTORUN_APP_MSG0_USB";
-                    textBlockMessage.Text = AutorunUI.Properties.Resources.ResourceManager.GetString(sLangLookup2);
+                    sLangLookup = sLangReg + "_AUTORUN_APP_MSG0_USB";
+                    textBlockMessage.Text = AutorunUI.Properties.Resources.ResourceManager.GetString(sLangLookup);
                     break;
 
                 case WindowMessage.WINDOW_MSG_1:
-                    sLangLookup2 = sLangReg + "_AUTORUN_APP_MSG1";
-                    textBlockMessage.Text = AutorunUI.Properties.Resources.ResourceManager.GetString(sLangLookup2);
+                    sLangLookup = sLangReg + "_AUTORUN_APP_MSG1";
+                    textBlockMessage.Text = AutorunUI.Properties.Resources.ResourceManager.GetString(sLangLookup);
                     break;
 
                 case WindowMessage.WINDOW_MSG_1_USB:
-                    sLangLookup2 = sLangReg + "_AUTORUN_APP_MSG1_USB";
-                    textBlockMessage.Text = AutorunUI.Properties.Resources.ResourceManager.GetString(sLangLookup2);
+                    sLangLookup = sLangReg + "_AUTORUN_APP_MSG1_USB";
+                    textBlockMessage.Text = AutorunUI.Properties.Resources.ResourceManager.GetString(sLangLookup);
                     break;
                 case WindowMessage.WINDOW_DISC_PROMPT:
-                    sLangLookup2 = sLangReg + "_AUTORUN_DISC_PROMPT";
+                    sLangLookup = sLangReg + "_AUTORUN_DISC_PROMPT";
                     // The resource text holds a format placeholder filled with the disc number,
                     // e.g. disc 2 for the next disc to insert.
-                    string sDiscPromptMessage = string.Format(AutorunUI.Properties.Resources.ResourceManager.GetString(sLangLookup2), g_iDiscNum);
+                    string sDiscPromptMessage = string.Format(AutorunUI.Properties.Resources.ResourceManager.GetString(sLangLookup), g_iDiscNum);
                     textBlockMessage.Text = sDiscPromptMessage;
                     break;
                 case WindowMessage.WINDOW_MSG_DVD_NOT_VALID:
-                    sLangLookup2 = sLangReg + "_AUTORUN_DVD_NOT_VALID";
-                    textBlockMessage.Text = AutorunUI.Properties.Resources.ResourceManager.GetString(sLangLookup2);
+                    sLangLookup = sLangReg + "_AUTORUN_DVD_NOT_VALID";
+                    textBlockMessage.Text = AutorunUI.Properties.Resources.ResourceManager.GetString(sLangLookup);
                     break;
                 case WindowMessage.WINDOW_MSG_DVD_NOT_VALID_USB:
-                    sLangLookup2 = sLangReg + "_AUTORUN_DVD_NOT_VALID_USB";
-                    textBlockMessage.Text = AutorunUI.Properties.Resources.ResourceManager.GetString(sLangLookup2);
+                    sLangLookup = sLangReg + "_AUTORUN_DVD_NOT_VALID_USB";
+                    textBlockMessage.Text = AutorunUI.Properties.Resources.ResourceManager.GetString(sLangLookup);
                     break;
 
                 case WindowMessage.WINDOW_FAILED_START:
-                    sLangLookup2 = sLangReg + "_AUTORUN_FAILED_START";
-                    textBlockMessage.Text = AutorunUI.Properties.Resources.ResourceManager.GetString(sLangLookup2);
+                    sLangLookup = sLangReg + "_AUTORUN_FAILED_START";
+                    textBlockMessage.Text = AutorunUI.Properties.Resources.ResourceManager.GetString(sLangLookup);
                     break;
 
                 case WindowMessage.WINDOW_OS_MISMATCH:
-                    sLangLookup2 = sLangReg + "_AUTORUN_OS_MISMATCH";
-                    textBlockMessage.Text = AutorunUI.Properties.Resources.ResourceManager.GetString(sLangLookup2);
+                    sLangLookup = sLangReg + "_AUTORUN_OS_MISMATCH";
+                    textBlockMessage.Text = AutorunUI.Properties.Resources.ResourceManager.GetString(sLangLookup);
                     break;
 
 
                 case WindowMessage.WINDOW_VC_UPGRADE_PROMPT:
-                    sLangLookup2 = sLangReg + "_AUTORUN_VC_UPGRADE_PROMPT";
-                    textBlockMessage.Text = AutorunUI.Properties.Resources.ResourceManager.GetString(sLangLookup2);
+                    sLangLookup = sLangReg + "_AUTORUN_VC_UPGRADE_PROMPT";
+                    textBlockMessage.Text = AutorunUI.Properties.Resources.ResourceManager.GetString(sLangLookup);
                     break;
                 case WindowMessage.WINDOW_WAIT:
-                    sLangLookup2 = sLangReg + "_AUTORUN_WAIT";
-                    textBlockMessage.Text = AutorunUI.Properties.Resources.ResourceManager.GetString(sLangLookup2);
+                    sLangLookup = sLangReg + "_AUTORUN_WAIT";
+                    textBlockMessage.Text = AutorunUI.Properties.Resources.ResourceManager.GetString(sLangLookup);
                     break;
                 
 
