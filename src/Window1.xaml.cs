@@ -311,8 +311,8 @@ namespace AutorunUI
 
         public void AutorunBLProc()
         {
-            Autorun m_Autorun = new Autorun(new WindowCallback(this.myCallback));
-            m_Autorun.StartAutorun();
+            Autorun oAutorun = new Autorun(new WindowCallback(this.myCallback));
+            oAutorun.StartAutorun();
 
             // Closes the window on the UI thread once StartAutorun returns, which is the normal
             // way the app ends.
