@@ -226,8 +226,8 @@ namespace AutorunUI
             }
 
             string sLngBtn1,sLngBtn2;
-            // Only the value 3 gets Yes/No captions; every other value gets OK/Cancel.
-            if (g_iButtons == 3)
+            // Only YES_NO gets Yes/No captions; every other value gets OK/Cancel.
+            if (g_iButtons == (int)WindowButtons.YES_NO)
             {
                 sLngBtn1 = sLangReg + "_YES";
                 sLngBtn2 = sLangReg + "_NO";
