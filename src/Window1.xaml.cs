@@ -190,8 +190,7 @@ namespace AutorunUI
                     sLangLookup = sLangReg + "_AUTORUN_DISC_PROMPT";
                     // The resource text holds a format placeholder filled with the disc number,
                     // e.g. disc 2 for the next disc to insert.
-                    string sDiscPromptMessage = string.Format(AutorunUI.Properties.Resources.ResourceManager.GetString(sLangLookup), g_iDiscNum);
-                    textBlockMessage.Text = sDiscPromptMessage;
+                    textBlockMessage.Text = string.Format(AutorunUI.Properties.Resources.ResourceManager.GetString(sLangLookup), g_iDiscNum);
                     break;
                 case WindowMessage.WINDOW_MSG_DVD_NOT_VALID:
                     sLangLookup = sLangReg + "_AUTORUN_DVD_NOT_VALID";
